@@ -180,6 +180,12 @@ namespace Zenlelio.WELVIREL.PiWeb.QdbImage
             var collection = new DataService.Soap.InspectionPlanCollection();
             Dictionary<PathInformation, PathInformation> paths = [];
 
+            // The root cannot be passed as a start path, so the whole plan is fetched instead.
+            if (inspectionPlanPath.IsRoot)
+               model.FetchAll( null, false );
+            else
+               model.FetchAll( null, false, inspectionPlanPath );
+
             IInspectionPlanEntity entity = model[inspectionPlanPath]!;
 
             InspectionPlanBase part = entity.ToInspectionPlanBase();
@@ -197,12 +203,6 @@ namespace Zenlelio.WELVIREL.PiWeb.QdbImage
             if (options.IncludeInspectionPlanRawData)
                rawdataTargets.Add( entity.GetRawDataTargetEntity(), data => "Qdb/InspectionPlanRawData/" + GetZipFileEntryName( part.Path, '/' ) + "/" + data.FileName );
             countOfEntities++;
-
-            // The root cannot be passed as a start path, so the whole plan is fetched instead.
-            if (inspectionPlanPath.IsRoot)
-               model.FetchAll( null, false );
-            else
-               model.FetchAll( null, false, inspectionPlanPath );
 
             foreach (IInspectionPlanEntity subEntity in model.EnumerateDescendants( inspectionPlanPath, EnumerationMode.IncludeOnlyPartsDirectory ))
             {
@@ -541,10 +541,10 @@ namespace Zenlelio.WELVIREL.PiWeb.QdbImage
 
                      // Entities that already existed in the target keep their old identifier, so
                      // the mapping is corrected to the identifier found at the path; an identity
-                     // mapping is removed.
+                     // mapping, or one of an entity outside the paths to restore, is removed.
                      if (target[newGuid] is null)
                      {
-                        newGuid = target[originalGuidMappingTable[oldGuid]]!.Uuid;
+                        newGuid = target[originalGuidMappingTable[oldGuid]]?.Uuid ?? oldGuid;
                         if (oldGuid == newGuid)
                            entityGuidMappingTable.Remove( oldGuid );
                         else

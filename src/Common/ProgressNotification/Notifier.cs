@@ -44,8 +44,10 @@ namespace Zenlelio.WELVIREL.PiWeb.Common.ProgressNotification
          return new Disposer( () =>
          {
             _Scopes.Pop();
-            // The finished scope's share of the current step counts as done.
-            parent.Offset += scope.Size;
+            // The finished scope's share of the current step counts as done; a finished outermost scope
+            // leaves the notifier at 0 for the next operation.
+            if (_Scopes.Count > 1)
+               parent.Offset += scope.Size;
          } );
       }
 
