@@ -691,6 +691,10 @@ namespace Zenlelio.WELVIREL.PiWeb.QdbImage
                                  }
                               }
 
+                              // Only measurements of parts at or below the paths to restore are written.
+                              if (pathsToRestore is not null)
+                                 measurements = measurements.Where( m => m.Characteristics.Length != 0 && pathsToRestore.Any( m.Characteristics.Select( ch => ch.Path ).FindCommonParentPart().IsAtOrBelow ) ).ToList();
+
                               if (RestoreMeasurements( target, measurements, srcConfiguration, srcCatalogues, destination, extendExistingMeasurementsKeys, overwriteExistingValues, attributesToBeConcatenated, e, handler, guidMappingTable, name, null, true ) == ErrorOption.Skip)
                                  entryNamesWithRecoverableErrors.Add( name );
                            }

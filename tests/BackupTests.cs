@@ -103,10 +103,10 @@ namespace Zenlelio.WELVIREL.PiWeb.QdbImage.Tests
       public void NamesThatFileNamesCannotHoldSurviveTheArchive()
       {
          var db = new TestDatabase();
-         var part = db.Add( Path( "A" ) + new Api.DataService.Rest.PathInformation( [new( InspectionPlanEntity.Part, "B/C#1" )] ) );
+         var part = db.Add( Path( "A" ) + new Api.DataService.Rest.PathInformation( [new( InspectionPlanEntity.Part, " B/C#1\t\u0001" )] ) );
          db.AddFile( RawDataEntity.Part, part.Uuid, "part.txt" );
          var file = db.Backup( [part.Path] );
-         Assert.Contains( "Qdb/InspectionPlanRawData/A/B#2F#C#23#1/part.txt", Entries( file ) );
+         Assert.Contains( "Qdb/InspectionPlanRawData/A/ B#2F#C#23#1\t\u0001/part.txt", Entries( file ) );
 
          var target = new TestDatabase();
          target.Provider().Restore( target.Model(), file, Path( "Dest" ) );

@@ -67,10 +67,11 @@ namespace Zenlelio.WELVIREL.PiWeb.QdbImage.Tests
          var target = new TestDatabase( "unknown", "Anna", "Ben" );
          target.Add( Path( "Dest" ) );
          target.Add( Path( "Dest/Top" ) );
+         target.Add( Path( "Dest/Top", "C1" ) );
 
          target.Provider().Restore( target.Model(), file, Path( "Dest" ), [Path( "Dest/Top/Sub" )] );
 
-         Assert.Equal( ["/", "/Dest/", "/Dest/Top/", "/Dest/Top/Sub/", "/Dest/Top/Sub/C2/"], target.Plan.Select( p => p.Path.ToString() ).Order() );
+         Assert.Equal( ["/", "/Dest/", "/Dest/Top/", "/Dest/Top/C1/", "/Dest/Top/Sub/", "/Dest/Top/Sub/C2/"], target.Plan.Select( p => p.Path.ToString() ).Order() );
          var sub = target.Plan.Single( p => p.Path.Equals( Path( "Dest/Top/Sub" ) ) );
          Assert.Equal( sub.Uuid, target.Measurements.Single().PartUuid );
       }
