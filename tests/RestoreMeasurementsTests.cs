@@ -15,11 +15,13 @@ namespace Zenlelio.WELVIREL.PiWeb.QdbImage.Tests
       private readonly TestDatabase _Db = new( "unknown", "Anna", "Ben" );
       private readonly InspectionPlanBase _Part;
       private readonly InspectionPlanBase _Characteristic;
+      private readonly InspectionPlanBase _Other;
 
       public RestoreMeasurementsTests()
       {
          _Part = _Db.Add( Path( "P" ) );
          _Characteristic = _Db.Add( Path( "P", "C" ) );
+         _Other = _Db.Add( Path( "P", "D" ) );
          // Two measurements share the key value B1; both are extended by an import with that key.
          for (var i = 0; i < 2; i++)
             _Db.Measure( _Part, Sample.Day, [new Attribute( Batch, "B1" ), new Attribute( Comment, "old" ), new Attribute( Operator, "0" )], _Characteristic );
@@ -47,8 +49,8 @@ namespace Zenlelio.WELVIREL.PiWeb.QdbImage.Tests
       [InlineData( OverwriteExistingValues.OverrideWithRecentValue, -1, "old", "1.5" )]
       public void AttributesMergeByTheOverwriteMode( OverwriteExistingValues mode, int importDays, string comment, string value )
       {
-         var import = New( _Part, Sample.Day.AddDays( importDays ), [new Attribute( Batch, "B1" ), new Attribute( Comment, "new" ), new Attribute( Operator, "1" )], _Characteristic );
-         import.Characteristics.Single().Value!.Attributes = [new Attribute( Value, "2.5" )];
+         var import = New( _Part, Sample.Day.AddDays( importDays ), [new Attribute( Batch, "B1" ), new Attribute( Comment, "new" ), new Attribute( Operator, "1" )], _Characteristic, _Other );
+         import.Characteristics[0].Value!.Attributes = [new Attribute( Value, "2.5" )];
 
          var provider = Import( mode, null, import );
 
@@ -58,9 +60,12 @@ namespace Zenlelio.WELVIREL.PiWeb.QdbImage.Tests
             Assert.Equal( comment, m.GetAttributeValue( Comment ) );
             // A catalogue value of "0" is replaced in every mode.
             Assert.Equal( "1", m.GetAttributeValue( Operator ) );
-            Assert.Equal( value, m.Characteristics.Single().Value!.Attributes.Single().Value );
+            Assert.Equal( value, m.Characteristics.Single( c => c.Uuid == _Characteristic.Uuid ).Value!.Attributes.Single().Value );
+            // The value that the existing measurement lacks is added.
+            Assert.Contains( m.Characteristics, c => c.Uuid == _Other.Uuid );
          } );
-         Assert.Equal( 2, provider.Statistics.UpdatedMeasurementCount );
+         var s = provider.Statistics;
+         Assert.Equal( (2, 2, value == "2.5" ? 2 : 0), (s.UpdatedMeasurementCount, s.AddedValueCount, s.UpdatedValueCount) );
       }
 
       [Fact]

@@ -20,7 +20,7 @@ namespace Zenlelio.WELVIREL.PiWeb.QdbImage.Tests
       [Fact]
       public void WeightedBatchesStayWithinTheMaximumAndHoldOneItemAtLeast()
       {
-         Assert.Equal( ["3,3", "5,1", "7"], new[] { 3, 3, 5, 1, 7 }.Split( 6, x => x ).Select( b => string.Join( ",", b ) ) );
+         Assert.Equal( ["7", "3,3", "5,1"], new[] { 7, 3, 3, 5, 1 }.Split( 6, x => x ).Select( b => string.Join( ",", b ) ) );
       }
 
       [Fact]
