@@ -652,7 +652,8 @@ namespace Zenlelio.WELVIREL.PiWeb.QdbImage
                         {
                            Log.Debug( $"Reading measurements from '{name}'" );
 
-                           using (XmlReader reader = XmlReader.Create( xmlMeasurementEntry.Open(), settings ))
+                           using (Stream entryStream = xmlMeasurementEntry.Open())
+                           using (XmlReader reader = XmlReader.Create( entryStream, settings ))
                            {
                               IEnumerable<DataService.Soap.DataMeasurement> soapMeasurements = isVersion11
                                  ? SerializationHelper.GetObject<DataService.Soap.DataMeasurementList>( reader, "http://schemas.dataservice.example/DataService" )
@@ -1240,7 +1241,7 @@ namespace Zenlelio.WELVIREL.PiWeb.QdbImage
                            // once.
                            string originalFileName = entry.FullName.EndsWith( ".meta" ) ? entry.FullName.Substring( 0, entry.FullName.Length - ".meta".Length ) : entry.FullName;
                            if (!inspectionPlanRawDataDictionary.ContainsKey( originalFileName ))
-                              inspectionPlanRawDataDictionary.Add( originalFileName, SerializationHelper.GetObject<RawDataService.Soap.RawDataInformation>( new XmlTextReader( ar.GetEntry( originalFileName + ".meta" ).Open() ) { XmlResolver = null }, null ).ToRest() );
+                              inspectionPlanRawDataDictionary.Add( originalFileName, GetObject<RawDataService.Soap.RawDataInformation>( ar, originalFileName + ".meta" ).ToRest() );
                         }
                         else
                         {
@@ -1471,11 +1472,12 @@ namespace Zenlelio.WELVIREL.PiWeb.QdbImage
          // last measurement, inclusive, so measurements sharing that time reappear on the next
          // page.
          var lastFetch = new HashSet<Guid>();
+         int limit = 500;
          while (from <= to)
          {
             measurementsFilterAttributes = new MeasurementFilterAttributes
             {
-               LimitResult = 500,
+               LimitResult = limit,
                MeasurementUuids = measurementsToBackup,
                OrderBy = [
                   new Order( DefaultAttribute.Time, OrderDirection.Asc, Entity.Measurement )
@@ -1485,7 +1487,7 @@ namespace Zenlelio.WELVIREL.PiWeb.QdbImage
                SearchCondition = CreateTimeMeasurementSearchCondition( from, to.Value )
             };
 
-            int counter = 0;
+            int counter = 0, known = lastFetch.Count;
             foreach (var measurement in _DataService.GetMeasurements( sourcePath, measurementsFilterAttributes ).Result)
             {
                counter++;
@@ -1499,11 +1501,13 @@ namespace Zenlelio.WELVIREL.PiWeb.QdbImage
                }
             }
 
-            // A page with fewer than 500 rows is the last one. A full page of measurements all at
-            // one timestamp would return only known identifiers and never advance, so the loop
-            // relies on times differing within a page.
-            if (counter < 500)
+            // A page with fewer rows than asked for is the last one. A full page of only known
+            // identifiers holds measurements of one timestamp, so the next page asks for twice as
+            // many rows to reach past that timestamp.
+            if (counter < limit)
                yield break;
+            if (lastFetch.Count == known)
+               limit *= 2;
          }
       }
 
@@ -1777,7 +1781,7 @@ namespace Zenlelio.WELVIREL.PiWeb.QdbImage
          // unchanged.
          if (time.Kind == DateTimeKind.Unspecified)
          {
-            time = time.ToLocalTime();
+            time = DateTime.SpecifyKind( time, DateTimeKind.Local );
             return XmlConvert.ToString( time, XmlDateTimeSerializationMode.RoundtripKind );
          }
 

@@ -67,6 +67,19 @@ namespace Zenlelio.WELVIREL.PiWeb.QdbImage.Tests
          Assert.Equal( expected, string.Join( ",", archived.Order() ) );
       }
 
+      [Fact( Timeout = 60000 )]
+      public async Task MoreMeasurementsOfOneTimeThanAPageHoldsAreAllWritten()
+      {
+         var db = new TestDatabase();
+         var part = db.Add( Path( "P" ) );
+         for (var i = 0; i < 501; i++)
+            db.Measure( part, Sample.Day, [] );
+
+         var file = await Task.Run( () => db.Backup( [part.Path] ) );
+
+         Assert.Equal( 501, ArchivedMeasurements( file ).Values.Sum( l => l.Count() ) );
+      }
+
       [Fact]
       public void GivenMeasurementUuidsSelectTheMeasurements()
       {

@@ -1,5 +1,6 @@
 using System.ComponentModel;
 using System.IO.Compression;
+using System.Xml;
 using DataService.Converters;
 using Zenlelio.WELVIREL.PiWeb.Api.DataService.Rest;
 using Zenlelio.WELVIREL.PiWeb.InspectionPlan;
@@ -90,6 +91,17 @@ namespace Zenlelio.WELVIREL.PiWeb.QdbImage.Tests
          var merged = _Db.Measurements.Single( m => m.GetAttributeValue( Batch ) == "B2" );
          Assert.Equal( ("b", null), (merged.GetAttributeValue( Comment ), merged.GetAttributeValue( 999 )) );
          Assert.Equal( 2, provider.Statistics.AddedMeasurementCount );
+      }
+
+      [Fact]
+      public void ATimeWithoutAZoneIsTakenAsLocalTime()
+      {
+         var measurement = New( _Part, null, [], _Characteristic );
+         measurement.Attributes = [new Attribute( DefaultAttribute.Time, "2026-01-01T10:00:00" )];
+         Import( OverwriteExistingValues.Override, null, measurement );
+
+         var local = XmlConvert.ToString( new DateTime( 2026, 1, 1, 10, 0, 0, DateTimeKind.Local ), XmlDateTimeSerializationMode.RoundtripKind );
+         Assert.Contains( local, _Db.Measurements.Select( m => m.GetAttributeValue( DefaultAttribute.Time ) ) );
       }
 
       [Theory]

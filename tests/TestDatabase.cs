@@ -1,5 +1,6 @@
 using System.ComponentModel;
 using System.IO.Compression;
+using System.Runtime.CompilerServices;
 using System.Text;
 using System.Xml;
 using Zenlelio.WELVIREL.PiWeb.Api.Common.Data;
@@ -123,6 +124,17 @@ namespace Zenlelio.WELVIREL.PiWeb.QdbImage.Tests
             using var reader = XmlReader.Create( e.Open() );
             return SerializationHelper.GetObject<DataService.Soap.DataMeasurementList>( reader, "http://schemas.dataservice.example/DataService" );
          } );
+      }
+   }
+
+   /// <summary>Runs the tests in a time zone ahead of UTC, so that a time read in the wrong zone shows.</summary>
+   internal static class TimeZoneSetup
+   {
+      [ModuleInitializer]
+      internal static void UseCentralEuropeanTime()
+      {
+         Environment.SetEnvironmentVariable( "TZ", "Europe/Berlin" );
+         TimeZoneInfo.ClearCachedData();
       }
    }
 
