@@ -1615,7 +1615,7 @@ namespace Zenlelio.WELVIREL.PiWeb.QdbImage
       {
          // The index is padded to six digits so entries of one path sort in write order, for
          // example index 7 gives "Qdb/Measurements/Part1.Sub.000007".
-         return $"{"Qdb/Measurements"}/{GetZipFileEntryName( pathInfo, '.' )}.{entryIndex:000000}";
+         return $"Qdb/Measurements/{GetZipFileEntryName( pathInfo, '.' )}.{entryIndex:000000}";
       }
 
       private static PathInformation GetPathInformation( string fileEntry, string archivePath )
