@@ -164,7 +164,7 @@ namespace Zenlelio.WELVIREL.PiWeb.QdbImage
             if (cancelEvent.Cancel)
                return;
 
-            using var ___ = _Notifier.PushMessage( ResourceHelper.Format( typeof( ImageProvider ), "ExportingPart", inspectionPlanPath ) );
+            using var partMessage = _Notifier.PushMessage( ResourceHelper.Format( typeof( ImageProvider ), "ExportingPart", inspectionPlanPath ) );
 
             // The model is recreated after more than 100000 fetched entities to limit memory held
             // by one model across many parts.
@@ -223,7 +223,7 @@ namespace Zenlelio.WELVIREL.PiWeb.QdbImage
                countOfEntities++;
             }
 
-            using var ____ = _Notifier.PushMessage( ResourceHelper.Format( typeof( ImageProvider ), "ExportedInspectionPlanItems", collection.Count ) );
+            using var itemsMessage = _Notifier.PushMessage( ResourceHelper.Format( typeof( ImageProvider ), "ExportedInspectionPlanItems", collection.Count ) );
             // '.' is used as separator here so each part becomes one flat XML file name; raw data
             // entries use '/' and form directories.
             string fileEntryName = GetZipFileEntryName( inspectionPlanPath, '.' );
