@@ -311,7 +311,7 @@ namespace Zenlelio.WELVIREL.PiWeb.QdbImage
                   // dictionary does not grow without bound.
                   if (rawdataTargets.Count > 100000)
                   {
-                     ExportRawData( zipArchive, rawdataTargets.Keys.ToArray(), model.RawDataModel, ( (RawData data) => rawdataTargets[data.Target]( data ) ), cancelEvent );
+                     ExportRawData( zipArchive, rawdataTargets.Keys.ToArray(), model.RawDataModel, data => rawdataTargets[data.Target]( data ), cancelEvent );
                      rawdataTargets.Clear();
                   }
 
@@ -332,7 +332,7 @@ namespace Zenlelio.WELVIREL.PiWeb.QdbImage
             {
                if (rawdataTargets.Count > 100000)
                {
-                  ExportRawData( zipArchive, rawdataTargets.Keys.ToArray(), model.RawDataModel, ( (RawData data) => rawdataTargets[data.Target]( data ) ), cancelEvent );
+                  ExportRawData( zipArchive, rawdataTargets.Keys.ToArray(), model.RawDataModel, data => rawdataTargets[data.Target]( data ), cancelEvent );
                   rawdataTargets.Clear();
                }
             }
@@ -342,7 +342,7 @@ namespace Zenlelio.WELVIREL.PiWeb.QdbImage
          // service.
          if (model != null && rawdataTargets.Count > 0 && !cancelEvent.Cancel)
          {
-            ExportRawData( zipArchive, rawdataTargets.Keys.ToArray(), model.RawDataModel, ( (RawData data) => rawdataTargets[data.Target]( data ) ), cancelEvent );
+            ExportRawData( zipArchive, rawdataTargets.Keys.ToArray(), model.RawDataModel, data => rawdataTargets[data.Target]( data ), cancelEvent );
             rawdataTargets.Clear();
          }
       }
