@@ -1419,9 +1419,7 @@ namespace Zenlelio.WELVIREL.PiWeb.QdbImage
                         {
                         }
 
-                        Guid entityGuidNew = Guid.Empty;
-
-                        if (!entityGuidMappingTable.TryGetValue( entityGuid, out entityGuidNew ))
+                        if (!entityGuidMappingTable.TryGetValue( entityGuid, out Guid entityGuidNew ))
                            entityGuidNew = entityGuid;
 
                         keyValuePair.Value.Target = new RawDataTargetEntity
