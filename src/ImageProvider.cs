@@ -1115,8 +1115,8 @@ namespace Zenlelio.WELVIREL.PiWeb.QdbImage
             {
                // Both times are compared in universal time so different offsets do not change the
                // order.
-               var timestamp = DateTime.Compare( ( (DateTime) rawBaseMeasurementTimestampValue ).ToUniversalTime(), ( (DateTime) rawMergeMeasurementTimestampValue ).ToUniversalTime() );
-               baseMeasurementIsOlder = timestamp < 0;
+               var comparison = DateTime.Compare( ( (DateTime) rawBaseMeasurementTimestampValue ).ToUniversalTime(), ( (DateTime) rawMergeMeasurementTimestampValue ).ToUniversalTime() );
+               baseMeasurementIsOlder = comparison < 0;
             }
          }
          return baseMeasurementIsOlder;
