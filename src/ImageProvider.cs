@@ -399,7 +399,7 @@ namespace Zenlelio.WELVIREL.PiWeb.QdbImage
                // Every raw data file is followed by a ".meta" entry with the same name; restore
                // requires this pair.
                using (var stream = zipArchive.CreateEntry( extractPosition + ".meta" ).Open())
-                  SerializationHelper.WriteXML( stream, new RawDataService.Soap.RawDataInformation( RawDataInformationExtensions.ToSoap( rawData ) ) );
+                  SerializationHelper.WriteXML( stream, RawDataInformationExtensions.ToSoap( rawData ) );
                countOfExported++;
             }
 

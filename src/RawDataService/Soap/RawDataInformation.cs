@@ -6,22 +6,6 @@ namespace Zenlelio.WELVIREL.PiWeb.RawDataService.Soap
    /// <summary>The description of a raw data file as the archive stores it.</summary>
    public sealed class RawDataInformation
    {
-      /// <summary>Initializes a new, empty instance of the <see cref="RawDataInformation"/> class.</summary>
-      public RawDataInformation()
-      {
-      }
-
-      /// <summary>Initializes a new instance of the <see cref="RawDataInformation"/> class as a copy of <paramref name="other"/>.</summary>
-      public RawDataInformation( RawDataInformation other )
-      {
-         TargetEntity = other.TargetEntity;
-         TargetUuid = other.TargetUuid;
-         Key = other.Key;
-         FileName = other.FileName;
-         MD5 = other.MD5;
-         Size = other.Size;
-      }
-
       /// <summary>The kind of entity the file is attached to.</summary>
       public RawDataEntity TargetEntity { get; set; }
 
